@@ -241,7 +241,7 @@ namespace ShowAlias
         //release no longer used objects to avoid staled ones
         private void NAR(object o)
         {
-            if (o != null)
+            if (o != null && Marshal.IsComObject(o))
             {
                 try
                 {
@@ -326,6 +326,43 @@ namespace ShowAlias
                     }
                 }
             }
+        }
+
+        //start watching the Inbox for incoming mail and remember its current view
+        private void AddinModule_AddinStartupComplete(object sender, EventArgs e)
+        {
+            try { oNS = OutlookApp.GetNamespace("MAPI"); }
+            catch { }
+            if (oNS != null) {
+                try { oInboxItemsFolder = oNS.GetDefaultFolder(OlDefaultFolders.olFolderInbox); }
+                catch { }
+                if (oInboxItemsFolder != null) {
+                    try { oInboxItems1 = oInboxItemsFolder.Items; }
+                    catch { }
+                    if (oInboxItems1 != null)
+                        oInboxItems1.ItemAdd += new ItemsEvents_ItemAddEventHandler(oInboxItems_ItemAdd);
+                    try {
+                        byte[] bytes = System.Text.Encoding.Unicode.GetBytes(oInboxItemsFolder.CurrentView.Name);
+                        sInitialCurrentViewName = BitConverter.ToString(bytes).Replace("-", "") + "0000";
+                    }
+                    catch { }
+                }
+            }
+        }
+
+        //stop watching the Inbox and release it
+        private void AddinModule_AddinBeginShutdown(object sender, EventArgs e)
+        {
+            if (oInboxItems1 != null) {
+                try { oInboxItems1.ItemAdd -= new ItemsEvents_ItemAddEventHandler(oInboxItems_ItemAdd); }
+                catch { }
+            }
+            NAR(oInboxItems1);
+            oInboxItems1 = null;
+            NAR(oInboxItemsFolder);
+            oInboxItemsFolder = null;
+            NAR(oNS);
+            oNS = null;
         }
 
         //this is simple waiting with DoEvents

@@ -24,10 +24,11 @@ namespace ShowAlias.Example
             Application oOutlook = new Application();
             AddinModule oModule = Start(oOutlook);
             MAPIFolder oInbox = oOutlook.GetNamespace("MAPI").GetDefaultFolder(OlDefaultFolders.olFolderInbox);
+            string[] arrProxyAddresses = args[0].Split(';');
             for (int i = 1; i < args.Length; i++) {
                 string sText = File.ReadAllText(args[i]).Replace("\r\n", "\n");
                 int iEnd = sText.IndexOf("\n\n");
-                MailItem oMail = Deliver(oInbox, OlAccountType.olExchange, args[0].Split(';'), iEnd < 0 ? sText : sText.Substring(0, iEnd + 1));
+                MailItem oMail = Deliver(oInbox, OlAccountType.olExchange, arrProxyAddresses, iEnd < 0 ? sText : sText.Substring(0, iEnd + 1));
                 UserProperty oReceivedAs = oMail.UserProperties.Find("Received As");
                 Console.WriteLine("{0}: Categories: {1}; Received As: {2}", Path.GetFileName(args[i]),
                     oMail.Categories ?? "none", oReceivedAs == null ? "none" : oReceivedAs.Value);

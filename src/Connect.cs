@@ -106,7 +106,12 @@ namespace ShowAlias
             if (oMailItem != null) {
                 string sAlias = GetRealRecipient(oMailItem);
                 if (!String.IsNullOrEmpty(sAlias)) {
-                    oMailItem.Categories = "Received as: " + sAlias;
+                    //keep the categories the message already has, and add ours once
+                    string sCategory = "Received as: " + sAlias;
+                    if (String.IsNullOrEmpty(oMailItem.Categories))
+                        oMailItem.Categories = sCategory;
+                    else if (!Array.Exists(oMailItem.Categories.Split(','), s => s.Trim() == sCategory))
+                        oMailItem.Categories += ", " + sCategory;
                     UserProperty oUserProperty = null;
                     try { oUserProperty = oMailItem.UserProperties.Add(UserPropName, OlUserPropertyType.olText, true); }
                     catch { }
@@ -259,7 +264,8 @@ namespace ShowAlias
             try { oViews = oInboxItemsFolder.Views; }
             catch {}
             if (oViews != null) { 
-                foreach (TableView oTableView in oViews) {
+                foreach (object oView in oViews) {
+                    TableView oTableView = oView as TableView;
                     if (oTableView != null) {
                         oTableView.Apply();
                         wait(1);

@@ -41,10 +41,24 @@ namespace ShowAlias.Tests
         }
 
         [Fact]
-        public void FirstActivationOnTheInboxAddsTheColumnAndPutsBackTheCurrentView()
+        public void IncomingMailKeepsTheCategoriesItAlreadyHas()
         {
             Program.Start(oOutlook);
-            Assert.All(Inbox.Views.Cast<TableView>(), oView => Assert.Equal(40, oView.ViewFields["Received As"].ColumnFormat.Width));
+            MailItem oMail = Program.Deliver(Inbox, OlAccountType.olExchange, arrProxies, "To: John <john@corp.example>\r\n");
+            oMail.Categories = "Work"; // the user files it under Work, then moves it out of the Inbox and back, twice
+            for (int i = 0; i < 2; i++) {
+                Inbox.Items.Remove(oMail);
+                Inbox.Items.Add(oMail);
+                Assert.Equal("Work, Received as: john@corp.example", oMail.Categories);
+            }
+        }
+
+        [Fact]
+        public void FirstActivationOnTheInboxAddsTheColumnAndPutsBackTheCurrentView()
+        {
+            Inbox.Views.Add(new View(Inbox, "Card")); // not a table view
+            Program.Start(oOutlook);
+            Assert.All(Inbox.Views.OfType<TableView>(), oView => Assert.Equal(40, oView.ViewFields["Received As"].ColumnFormat.Width));
             Assert.Equal("Compact", Inbox.CurrentView.Name);
         }
 

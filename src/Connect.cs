@@ -20,7 +20,7 @@ namespace ShowAlias
         private string sInitialCurrentViewName = null;
         private const string UserPropName = "Received As";
         private Microsoft.Office.Interop.Outlook.MAPIFolder oInboxItemsFolder = null; //folder to watch for incoming mail
-        private Microsoft.Office.Interop.Outlook.Items oInboxItems1 = null; //watch collection
+        private Microsoft.Office.Interop.Outlook.Items oInboxItems = null; //watch collection
         private Microsoft.Office.Interop.Outlook.PropertyAccessor oPropertyAccessor = null;
         private Microsoft.Office.Interop.Outlook.MailItem oMailItem = null;
         private Microsoft.Office.Interop.Outlook.NameSpace oNS = null;
@@ -343,10 +343,10 @@ namespace ShowAlias
                 try { oInboxItemsFolder = oNS.GetDefaultFolder(OlDefaultFolders.olFolderInbox); }
                 catch { }
                 if (oInboxItemsFolder != null) {
-                    try { oInboxItems1 = oInboxItemsFolder.Items; }
+                    try { oInboxItems = oInboxItemsFolder.Items; }
                     catch { }
-                    if (oInboxItems1 != null)
-                        oInboxItems1.ItemAdd += new ItemsEvents_ItemAddEventHandler(oInboxItems_ItemAdd);
+                    if (oInboxItems != null)
+                        oInboxItems.ItemAdd += new ItemsEvents_ItemAddEventHandler(oInboxItems_ItemAdd);
                     try {
                         byte[] bytes = System.Text.Encoding.Unicode.GetBytes(oInboxItemsFolder.CurrentView.Name);
                         sInitialCurrentViewName = BitConverter.ToString(bytes).Replace("-", "") + "0000";
@@ -359,12 +359,12 @@ namespace ShowAlias
         //stop watching the Inbox and release it
         private void AddinModule_AddinBeginShutdown(object sender, EventArgs e)
         {
-            if (oInboxItems1 != null) {
-                try { oInboxItems1.ItemAdd -= new ItemsEvents_ItemAddEventHandler(oInboxItems_ItemAdd); }
+            if (oInboxItems != null) {
+                try { oInboxItems.ItemAdd -= new ItemsEvents_ItemAddEventHandler(oInboxItems_ItemAdd); }
                 catch { }
             }
-            NAR(oInboxItems1);
-            oInboxItems1 = null;
+            NAR(oInboxItems);
+            oInboxItems = null;
             NAR(oInboxItemsFolder);
             oInboxItemsFolder = null;
             NAR(oNS);

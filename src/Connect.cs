@@ -141,10 +141,10 @@ namespace ShowAlias
                 if (bTransHeaders != null){
                     try { sTransHeaders = oPropertyAccessor.BinaryToString(bTransHeaders); } catch { }
                     if (!String.IsNullOrEmpty(sTransHeaders)) {
-                        string[] catarray2 = {"01"};
-                        string[] cats2 = sTransHeaders.Split(catarray2,StringSplitOptions.RemoveEmptyEntries);
-                        if (cats2.Length > 0) {
-                            sLastRecipSMTP = cats2[cats2.Length-1].Trim();
+                        string[] arrSeparators = {"01"};
+                        string[] arrTransHeaderParts = sTransHeaders.Split(arrSeparators,StringSplitOptions.RemoveEmptyEntries);
+                        if (arrTransHeaderParts.Length > 0) {
+                            sLastRecipSMTP = arrTransHeaderParts[arrTransHeaderParts.Length-1].Trim();
                         }
                     }
                 }

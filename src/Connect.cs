@@ -149,10 +149,10 @@ namespace ShowAlias
                     }
                 }
                 //final recipient (you)
-                string sRtfData = null;
+                string sMessageHeaders = null;
                 try { oAccount = oMailItem.SendUsingAccount as Account; } catch { }
                 if (oAccount != null && oAccount.AccountType == OlAccountType.olExchange) {
-                    try { sRtfData = oPropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x007D001F").ToString(); } catch { } //PR_TRANSPORT_MESSAGE_HEADERS
+                    try { sMessageHeaders = oPropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x007D001F").ToString(); } catch { } //PR_TRANSPORT_MESSAGE_HEADERS
                     try { oRecipient = oAccount.CurrentUser; } catch { }
                     if (oRecipient != null) {
                         AddressEntry oAe = null;
@@ -179,7 +179,7 @@ namespace ShowAlias
                             }
                         }
                     }
-                    if (!String.IsNullOrEmpty(sRtfData) && lAliases != null && lAliases.Count > 0) {
+                    if (!String.IsNullOrEmpty(sMessageHeaders) && lAliases != null && lAliases.Count > 0) {
                         bool bFound = false;
                         int iAES = lAliases.Count;
                         for (int k = 1; k <=2; k++)
@@ -188,13 +188,13 @@ namespace ShowAlias
                             {
                                 string sAlias = lAliases[i];
                                 string sFind = "<" + sAlias + ">";
-                                int iSearch = sRtfData.LastIndexOf(sFind, StringComparison.CurrentCultureIgnoreCase);
+                                int iSearch = sMessageHeaders.LastIndexOf(sFind, StringComparison.CurrentCultureIgnoreCase);
                                 if (iSearch > -1) {
-                                    string sSearchData = sRtfData;
+                                    string sSearchData = sMessageHeaders;
                                     int iBack = iSearch;
                                     do
                                     {
-                                        iBack = sRtfData.LastIndexOf("\n", iBack);
+                                        iBack = sMessageHeaders.LastIndexOf("\n", iBack);
                                         if (iBack > 0 && iBack < iSearch - 3 && sSearchData.Substring(iBack + 1, 1) != "\t") {
                                             sSearchData = sSearchData.Substring(iBack + 1, iSearch - iBack + sAlias.Length + 1);
                                             sSearchData = sSearchData.Replace("\n\t", " ");

@@ -150,7 +150,7 @@ namespace ShowAlias
                 }
                 //final recipient (you)
                 string sMessageHeaders = null;
-                try { oAccount = oMailItem.SendUsingAccount as Account; } catch { }
+                try { oAccount = oMailItem.SendUsingAccount; } catch { }
                 if (oAccount != null && oAccount.AccountType == OlAccountType.olExchange) {
                     try { sMessageHeaders = oPropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x007D001F").ToString(); } catch { } //PR_TRANSPORT_MESSAGE_HEADERS
                     try { oRecipient = oAccount.CurrentUser; } catch { }
